@@ -1,7 +1,6 @@
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.DocumentModel;
 using JetBrains.Platform.RdFramework;
-using JetBrains.Platform.VisualStudio.SinceVs16.IDE.Shortcuts;
 using JetBrains.ProjectModel;
 using JetBrains.VsIntegration.Zones;
 namespace JetBrains.Platform.VisualStudio.JustVs17.IDE

@@ -4,7 +4,6 @@ using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Application.Icons;
 using JetBrains.Application.Interop.NativeHook;
 using JetBrains.Application.Parts;
-using JetBrains.Application.Settings;
 using JetBrains.Application.Shortcuts.ShortcutManager;
 using JetBrains.Application.UI.PersistableDocument;
 using JetBrains.Application.UI.UIAutomation;

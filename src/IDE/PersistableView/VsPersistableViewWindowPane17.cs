@@ -13,8 +13,6 @@ using JetBrains.Lifetimes;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 using JetBrains.UI.CrossFramework;
-using JetBrains.UI.Extensions;
-using JetBrains.UI.Interop;
 using JetBrains.VsIntegration.Interop.Declarations;
 using JetBrains.VsIntegration.IDE.PersistableView;
 using JetBrains.VsIntegration.Shell.ActionManagement;
@@ -39,6 +37,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.PersistableView
     private readonly Lifetime myLifetime;
     private bool myIsEverOpened;
     private IVsWindowFrame myVsWindowFrame;
+    private readonly MyCommandTarget myCommandTarget;
 
     public VsPersistableViewWindowPane17([NotNull] LifetimeDefinition lifetimeDefinition,
       [NotNull] VsPersistableViewManager.PersistableDocumentRegisteredInVsHierarchy perdoc,

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using JetBrains.Application;
-using JetBrains.Application.BuildScript.Component;
 using JetBrains.Application.Parts;
 using JetBrains.Application.Threading;
 using JetBrains.Interop.WinApi;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using JetBrains.Collections;
 using JetBrains.Diagnostics;
-using JetBrains.Platform.VisualStudio.Shell.Package;
 using JetBrains.Util;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;

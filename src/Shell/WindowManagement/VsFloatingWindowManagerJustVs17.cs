@@ -7,15 +7,14 @@ using JetBrains.Application.Environment;
 using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.Platform.VisualStudio.JustVs17.Shell.Package;
-using JetBrains.Platform.VisualStudio.SinceVs10.Interop;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
-using JetBrains.Util.Special;
 using JetBrains.VsIntegration.Interop.Shim.VsShell.Shell;
 using JetBrains.VsIntegration.Shell.WindowManagement;
 using Microsoft.VisualStudio.PlatformUI.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using IServiceProvider=Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
+using IVsWindowFrame = JetBrains.VsIntegration.Interop.Shim.VsShell.Shell.IVsWindowFrame;
 
 namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
 {

@@ -1,0 +1,7 @@
+namespace JetBrains.Application.Interop.NativeHook
+{
+  /// <summary>Hooks into the messages of native windows.</summary>
+  public interface IWindowsHookManager
+  {
+  }
+}

@@ -1,0 +1,7 @@
+namespace JetBrains.DocumentModel
+{
+  /// <summary>A zone: a part of the program that is active or not.</summary>
+  public interface IDocumentModelZone
+  {
+  }
+}
