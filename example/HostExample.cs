@@ -1,0 +1,91 @@
+// The host's part, as the IDE would play it: creates the package, sites it with the stand-in IDE,
+// then plays the callers of one job, chosen by the first argument, and prints what came back.
+using System;
+using System.Linq;
+using IdeStandIn;
+using JetBrains.Platform.VisualStudio.JustVs17.Interop;
+using JetBrains.Platform.VisualStudio.JustVs17.Shell.Install;
+using JetBrains.Platform.VisualStudio.JustVs17.Shell.Package;
+using JetBrains.Util.Logging;
+using JetBrains.VsIntegration.Interop;
+using JetBrains.VsIntegration.Shell.Install.VsPackageAssembly.VsPackageClassEmitters;
+using JetBrains.VsIntegration.UI.WindowManagement.Install;
+using JetBrains.VsIntegration.Util;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+public static class HostExample
+{
+  private const string Usage = "usage: HostExample toolwindow <slot-guid> [caption] [product-neutral-id] | install <ide-major-version> | services <interface-full-name>";
+
+  public static int Main(string[] args)
+  {
+    var ide = new StandInIde().RegisterStandardServices();
+    var package = new VsAsyncPackage17();
+    ((IVsPackage) package).SetSite(ide);
+    try
+    {
+      switch (args.FirstOrDefault())
+      {
+        case "toolwindow" when args.Length >= 2 && Guid.TryParse(args[1], out var slot):
+          return ToolWindow(ide, package, slot, args.ElementAtOrDefault(2), args.ElementAtOrDefault(3));
+        case "install" when args.Length == 2 && int.TryParse(args[1], out var major):
+          var helper = new VsPackageInstallHelperJustVs17(new PackageInfo(new Version(major, 0)), Logger.Interface);
+          Console.WriteLine("package base class: " + helper.PackageBaseClass.FullName);
+          return 0;
+        case "services" when args.Length == 2:
+          return Services(ide, args[1]);
+        default:
+          Console.Error.WriteLine(Usage);
+          return 1;
+      }
+    }
+    finally
+    {
+      ((IVsPackage) package).SetSite(null);
+    }
+  }
+
+  private static int ToolWindow(StandInIde ide, VsAsyncPackage17 package, Guid slot, string caption, string productNeutralId)
+  {
+    var keyPath = VsToolWindowInstaller.GetToolWindowRegistryKey(ide.RegistryRoot, slot).FullPath;
+    using (var key = Registry.LocalMachine.CreateSubKey(keyPath))
+    {
+      if (caption != null)
+        key.SetValue(VsToolWindowInstaller.AttrDefaultCaption, caption);
+      if (productNeutralId != null)
+        key.SetValue(VsToolWindowInstaller.AttrToolWindowProductNeutralId, productNeutralId);
+    }
+    try
+    {
+      var hr = ((IVsToolWindowFactory) package).CreateToolWindow(ref slot, 0);
+      Console.WriteLine("CreateToolWindow: 0x{0:X8}", hr);
+      var frame = ide.Frames.Last();
+      Console.WriteLine("frame caption: " + frame.Caption);
+      Console.WriteLine("tool window id: " + (((WindowPane) frame.DocView).Window as Control)?.Name);
+      return 0;
+    }
+    finally
+    {
+      Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+    }
+  }
+
+  private static int Services(StandInIde ide, string interfaceName)
+  {
+    var map = new VsServiceProviderResolver.VsServiceMap();
+    ((IExposeVsServices) new ExposeJustVs17Services()).Register(map);
+    var interfaceType = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(interfaceName)).FirstOrDefault(type => type != null);
+    Type serviceType = null;
+    var service = interfaceType == null ? null : new VsServiceProviderResolver(new RawVsServiceProvider(ide), map).TryResolve(interfaceType, out serviceType);
+    if (service == null)
+    {
+      Console.WriteLine("no service answers " + interfaceName);
+      return 0;
+    }
+    Console.WriteLine("{0} is answered by {1}: {2}", interfaceName, serviceType.FullName, service.GetType().FullName);
+    return 0;
+  }
+}
