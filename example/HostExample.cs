@@ -3,6 +3,12 @@
 using System;
 using System.Linq;
 using IdeStandIn;
+using JetBrains.Application.Interop.NativeHook;
+using JetBrains.Application.Shortcuts.ShortcutManager;
+using JetBrains.Application.UI.PersistableDocument;
+using JetBrains.Application.UI.UIAutomation;
+using JetBrains.Lifetimes;
+using JetBrains.Platform.VisualStudio.JustVs17.IDE.PersistableView;
 using JetBrains.Platform.VisualStudio.JustVs17.Interop;
 using JetBrains.Platform.VisualStudio.JustVs17.Shell.Install;
 using JetBrains.Platform.VisualStudio.JustVs17.Shell.Package;
@@ -10,7 +16,11 @@ using JetBrains.Util.Logging;
 using JetBrains.VsIntegration.Interop;
 using JetBrains.VsIntegration.Shell.Install.VsPackageAssembly.VsPackageClassEmitters;
 using JetBrains.VsIntegration.UI.WindowManagement.Install;
+using JetBrains.VsIntegration.UI.WindowManagement;
 using JetBrains.VsIntegration.Util;
+using JetBrains.VsIntegration.Util.EditorFactory;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using System.Windows.Forms;
@@ -18,7 +28,16 @@ using Microsoft.Win32;
 
 public static class HostExample
 {
-  private const string Usage = "usage: HostExample toolwindow <slot-guid> [caption] [product-neutral-id] | install <ide-major-version> | services <interface-full-name>";
+  private const string Usage = "usage: HostExample toolwindow <slot-guid> [caption] [product-neutral-id] | view <moniker> [text-editor] | install <ide-major-version> | services <interface-full-name>";
+
+  private class TextContent : TextBox, IAutomation
+  {
+  }
+
+  /// <summary>The program calls nothing on the hook manager; the view only needs one handed in.</summary>
+  private class NoWindowsHooks : IWindowsHookManager
+  {
+  }
 
   public static int Main(string[] args)
   {
@@ -31,6 +50,8 @@ public static class HostExample
       {
         case "toolwindow" when args.Length >= 2 && Guid.TryParse(args[1], out var slot):
           return ToolWindow(ide, package, slot, args.ElementAtOrDefault(2), args.ElementAtOrDefault(3));
+        case "view" when args.Length == 2 || args.Length == 3 && args[2] == "text-editor":
+          return View(ide, args[1], args.Length == 3 ? ShortcutScope.TextEditor : ShortcutScope.Application);
         case "install" when args.Length == 2 && int.TryParse(args[1], out var major):
           var helper = new VsPackageInstallHelperJustVs17(new PackageInfo(new Version(major, 0)), Logger.Interface);
           Console.WriteLine("package base class: " + helper.PackageBaseClass.FullName);
@@ -71,6 +92,43 @@ public static class HostExample
     {
       Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
     }
+  }
+
+  private static int View(StandInIde ide, string moniker, ShortcutScope scope)
+  {
+    var manager = new VsPersistableViewManagerJustVs17(Lifetime.Eternal, new RawVsServiceProvider(ide), new VsWindowFrameManager(),
+      new NoWindowsHooks(), null, new VsPersistableViewEditorFactory(), null);
+    var document = new PersistableDocument(moniker);
+    var saved = false;
+    var viewLifetime = new LifetimeDefinition();
+    document.SaveRequested.Advise(viewLifetime.Lifetime, () =>
+    {
+      saved = true;
+      document.IsDirty.Value = false;
+    });
+    var view = manager.CreatePersistableView(viewLifetime, document, new TextContent {Text = "Hello"}, scope);
+    view.Open();
+    var frame = ide.Frames.Last();
+    frame.GetGuidProperty((int) __VSFPROPID.VSFPROPID_CmdUIGuid, out var commandUi);
+    Console.WriteLine("command UI: " + commandUi);
+
+    document.IsDirty.Value = true;
+    ((IVsPersistDocData) view).IsDocDataDirty(out var dirty);
+    Console.WriteLine("dirty before save: " + (dirty != 0));
+    var commands = (IOleCommandTarget) ((System.IServiceProvider) view).GetService(typeof(IOleCommandTarget));
+    var group = VSConstants.GUID_VSStandardCommandSet97;
+    Console.WriteLine("Save: 0x{0:X8}", commands.Exec(ref group, (uint) VSConstants.VSStd97CmdID.SaveProjectItem, 0, IntPtr.Zero, IntPtr.Zero));
+    ((IVsPersistDocData) view).IsDocDataDirty(out dirty);
+    Console.WriteLine("save requested: {0}; dirty after save: {1}", saved, dirty != 0);
+
+    var status = new[] {new OLECMD {cmdID = (uint) VSConstants.VSStd97CmdID.SaveProjectItem}, new OLECMD {cmdID = (uint) VSConstants.VSStd97CmdID.SaveProjectItemAs}};
+    commands.QueryStatus(ref group, 2, status, IntPtr.Zero);
+    Console.WriteLine("Save flags: {0}; Save As flags: {1}", (OLECMDF) status[0].cmdf, (OLECMDF) status[1].cmdf);
+    Console.WriteLine("caption: " + view.ViewCaption);
+
+    view.Close();
+    Console.WriteLine("frame closed: {0}; view lifetime ended: {1}", frame.IsClosed, !viewLifetime.Lifetime.IsAlive);
+    return 0;
   }
 
   private static int Services(StandInIde ide, string interfaceName)

@@ -1,5 +1,5 @@
 // Stand-in for the IDE itself, the host that loads the package: its service provider, and the UI
-// shell, local registry and automation (DTE) services. No registry serves the IDE; this answers only
+// shell, local registry, document opener and automation (DTE) services. No registry serves the IDE; this answers only
 // what the program and its example call.
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,7 @@ namespace IdeStandIn
 
     public void Register(Guid service, object instance) => myServices[service] = instance;
 
-    /// <summary>Registers the UI shell, the local registry and DTE.</summary>
+    /// <summary>Registers the UI shell, the local registry, the document opener and DTE.</summary>
     public StandInIde RegisterStandardServices()
     {
       Register(typeof(SVsUIShell).GUID, ComStandIn.Create(new[] {typeof(IVsUIShell), typeof(IVsUIShell2)}, new Dictionary<string, Func<object[], object>>
@@ -57,6 +57,21 @@ namespace IdeStandIn
         ["GetLocalRegistryRoot"] = args =>
         {
           args[0] = RegistryRoot;
+          return VSConstants.S_OK;
+        },
+      }));
+      Register(typeof(SVsUIShellOpenDocument).GUID, ComStandIn.Create(new[] {typeof(IVsUIShellOpenDocument)}, new Dictionary<string, Func<object[], object>>
+      {
+        // OpenSpecificEditor(flags, moniker, editorType, physicalView, logicalView, ownerCaption, hierarchy, itemId, punkDocData, psp, out frame)
+        ["OpenSpecificEditor"] = args =>
+        {
+          var hierarchy = (IVsUIHierarchy) args[6];
+          if (ErrorHandler.Failed(hierarchy.GetProperty((uint) args[7], (int) __VSHPROPID.VSHPROPID_Caption, out var caption)))
+            return VSConstants.E_INVALIDARG;
+          var docData = Marshal.GetObjectForIUnknown((IntPtr) args[8]);
+          var frame = new StandInWindowFrame((string) caption, docData, docData, (Guid) args[2]);
+          Frames.Add(frame);
+          args[10] = frame;
           return VSConstants.S_OK;
         },
       }));

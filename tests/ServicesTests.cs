@@ -16,7 +16,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Tests
       ((IExposeVsServices) new ExposeJustVs17Services()).Register(map);
       var resolver = new VsServiceProviderResolver(new RawVsServiceProvider(new StandInIde().RegisterStandardServices()), map);
 
-      Assert.IsAssignableFrom<EnvDTE80.DTE2>(resolver.TryResolve(typeof(EnvDTE80.DTE2), out var service));
+      Assert.True(resolver.TryResolve(typeof(EnvDTE80.DTE2), out var service) is EnvDTE80.DTE2);
       Assert.Equal(typeof(SDTE), service);
       Assert.Null(resolver.TryResolve(typeof(IVsUIShell), out _));
     }
