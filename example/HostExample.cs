@@ -1,25 +1,32 @@
 // The host's part, as the IDE would play it: creates the package, sites it with the stand-in IDE,
 // then plays the callers of one job, chosen by the first argument, and prints what came back.
 using System;
+using System.Diagnostics;
 using System.Linq;
 using IdeStandIn;
 using JetBrains.Application.Interop.NativeHook;
 using JetBrains.Application.Shortcuts.ShortcutManager;
 using JetBrains.Application.UI.PersistableDocument;
 using JetBrains.Application.UI.UIAutomation;
+using JetBrains.Application.Threading;
 using JetBrains.Lifetimes;
+using JetBrains.Platform.VisualStudio.JustVs17.IDE.Debugger;
+using JetBrains.Platform.VisualStudio.JustVs17.Shell.Debugger;
 using JetBrains.Platform.VisualStudio.JustVs17.IDE.PersistableView;
 using JetBrains.Platform.VisualStudio.JustVs17.Interop;
 using JetBrains.Platform.VisualStudio.JustVs17.Shell.Install;
 using JetBrains.Platform.VisualStudio.JustVs17.Shell.Package;
 using JetBrains.Util.Logging;
 using JetBrains.VsIntegration.Interop;
+using JetBrains.VsIntegration.Interop.Declarations;
+using JetBrains.VsIntegration.Shell.Features.Debugger;
 using JetBrains.VsIntegration.Shell.Install.VsPackageAssembly.VsPackageClassEmitters;
 using JetBrains.VsIntegration.UI.WindowManagement.Install;
 using JetBrains.VsIntegration.UI.WindowManagement;
 using JetBrains.VsIntegration.Util;
 using JetBrains.VsIntegration.Util.EditorFactory;
 using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Debugger.CallStack;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -28,7 +35,7 @@ using Microsoft.Win32;
 
 public static class HostExample
 {
-  private const string Usage = "usage: HostExample toolwindow <slot-guid> [caption] [product-neutral-id] | view <moniker> [text-editor] | install <ide-major-version> | services <interface-full-name>";
+  private const string Usage = "usage: HostExample toolwindow <slot-guid> [caption] [product-neutral-id] | view <moniker> [text-editor] | debug <exe> [args...] | evaluate <expression> [name=value:type[:throws|:timeout] ...] | install <ide-major-version> | services <interface-full-name>";
 
   private class TextContent : TextBox, IAutomation
   {
@@ -52,6 +59,10 @@ public static class HostExample
           return ToolWindow(ide, package, slot, args.ElementAtOrDefault(2), args.ElementAtOrDefault(3));
         case "view" when args.Length == 2 || args.Length == 3 && args[2] == "text-editor":
           return View(ide, args[1], args.Length == 3 ? ShortcutScope.TextEditor : ShortcutScope.Application);
+        case "debug" when args.Length >= 2:
+          return Debug(ide, args[1], string.Join(" ", args.Skip(2)));
+        case "evaluate" when args.Length >= 2:
+          return Evaluate(args[1], args.Skip(2).ToArray());
         case "install" when args.Length == 2 && int.TryParse(args[1], out var major):
           var helper = new VsPackageInstallHelperJustVs17(new PackageInfo(new Version(major, 0)), Logger.Interface);
           Console.WriteLine("package base class: " + helper.PackageBaseClass.FullName);
@@ -128,6 +139,58 @@ public static class HostExample
 
     view.Close();
     Console.WriteLine("frame closed: {0}; view lifetime ended: {1}", frame.IsClosed, !viewLifetime.Lifetime.IsAlive);
+    return 0;
+  }
+
+  private static int Debug(StandInIde ide, string exe, string arguments)
+  {
+    var debugger = StandInDebugger.Register(ide, typeof(IVsDebugger), typeof(IVsDebugger2), typeof(IVsDebugger3));
+    var host = new DebuggerHostServerJustVs17(Lifetime.Eternal, new RawVsServiceProvider(ide), null, new MainThreadThreading(), Logger.Interface);
+    Console.WriteLine("debugger available: " + host.IsDebuggerAvailable());
+    uint processId;
+    try
+    {
+      processId = host.LaunchDebugTarget(new VsDebugTarget
+      {
+        Operation = (uint) DEBUG_LAUNCH_OPERATION.DLO_CreateProcess, bstrExe = exe, bstrArg = arguments, bstrCurDir = Environment.CurrentDirectory,
+        guidLaunchDebugEngine = VsConstants.CLSID_ComPlusOnlyDebugEngine,
+      });
+    }
+    catch (InvalidOperationException exception)
+    {
+      Console.WriteLine("LaunchDebugTarget failed: " + exception.Message);
+      return 1;
+    }
+    var process = debugger.Processes.Last();
+    process.WaitForExit();
+    Console.WriteLine("LaunchDebugTarget: process {0} (started {1}) exited with {2}", processId, process.Id, process.ExitCode);
+
+    host.DebugProcess(new ProcessStartInfo(exe, arguments) {WorkingDirectory = Environment.CurrentDirectory}, DebugFlags.None);
+    process = debugger.Processes.Last();
+    process.WaitForExit();
+    Console.WriteLine("DebugProcess: process {0} exited with {1}", process.Id, process.ExitCode);
+    return 0;
+  }
+
+  private static int Evaluate(string expression, string[] values)
+  {
+    var frameValues = values.Select(spec =>
+    {
+      var nameAndRest = spec.Split(new[] {'='}, 2);
+      var parts = nameAndRest.ElementAtOrDefault(1)?.Split(':') ?? new string[0];
+      return new DkmFrameValue(nameAndRest[0], parts.ElementAtOrDefault(0), parts.ElementAtOrDefault(1), parts.Contains("throws"), parts.Contains("timeout"));
+    });
+    var frame = new DkmStackFrame(Guid.Empty, frameValues.ToArray());
+    var evaluation = new DebugEvaluatorJustVs17(Logger.Interface).EvaluateExpression(Lifetime.Eternal, frame.AD7Object, expression);
+    try
+    {
+      var result = evaluation.Result;
+      Console.WriteLine("value: {0}; type: {1}; exception: {2}", result.Value, result.Type, result.IsException);
+    }
+    catch (AggregateException exception)
+    {
+      Console.WriteLine("failed ({0}): {1}", exception.InnerException.GetType().Name, exception.InnerException.Message);
+    }
     return 0;
   }
 
