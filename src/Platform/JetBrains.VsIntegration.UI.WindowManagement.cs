@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using JetBrains.Application.Interop.NativeHook;
 using JetBrains.Application.UI.ToolWindowManagement;
 using JetBrains.Application.UI.WindowManagement;
 using JetBrains.DataFlow;
