@@ -1,6 +1,7 @@
 // Stand-in for the IDE itself, the host that loads the package: its service provider, and the UI
-// shell, local registry, document opener and automation (DTE) services. No registry serves the IDE; this answers only
-// what the program and its example call.
+// shell, local registry, document opener, automation (DTE), EnvDTE.IVsProfferCommands and
+// EnvDTE.IVsExtensibility services. No registry serves the IDE; this answers only what the program
+// and its example call.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -28,7 +29,7 @@ namespace IdeStandIn
 
     public void Register(Guid service, object instance) => myServices[service] = instance;
 
-    /// <summary>Registers the UI shell, the local registry, the document opener and DTE.</summary>
+    /// <summary>Registers the UI shell, the local registry, the document opener, DTE, IVsProfferCommands and IVsExtensibility.</summary>
     public StandInIde RegisterStandardServices()
     {
       Register(typeof(SVsUIShell).GUID, ComStandIn.Create(new[] {typeof(IVsUIShell), typeof(IVsUIShell2)}, new Dictionary<string, Func<object[], object>>
@@ -76,6 +77,8 @@ namespace IdeStandIn
         },
       }));
       Register(typeof(SDTE).GUID, ComStandIn.Create(new[] {typeof(EnvDTE.DTE), typeof(EnvDTE80.DTE2)}, new Dictionary<string, Func<object[], object>>()));
+      Register(typeof(EnvDTE.IVsProfferCommands).GUID, ComStandIn.Create(new[] {typeof(EnvDTE.IVsProfferCommands), typeof(EnvDTE80.IVsProfferCommands2), typeof(IVsProfferCommands3)}, new Dictionary<string, Func<object[], object>>()));
+      Register(typeof(EnvDTE.IVsExtensibility).GUID, ComStandIn.Create(new[] {typeof(EnvDTE.IVsExtensibility), typeof(IVsExtensibility3)}, new Dictionary<string, Func<object[], object>>()));
       return this;
     }
 
