@@ -76,7 +76,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Tests
       Assert.Equal(VsConstants.CLSID_ComPlusNativeDebugEngine, debugger.LastEngine);
       host.DebugProcess(new ProcessStartInfo("/bin/sh", "-c true"), DebugFlags.None);
       Assert.Equal(VsConstants.CLSID_ComPlusOnlyDebugEngine, debugger.LastEngine);
-      Assert.Equal(2, debugger.Processes.Count);
+      // A target of the current solution is still created from the start info, not attached to.
+      host.DebugProcess(new ProcessStartInfo("/bin/sh", "-c true"), DebugFlags.DebugTargetCurrentSolution);
+      Assert.Equal(3, debugger.Processes.Count);
     }
   }
 }

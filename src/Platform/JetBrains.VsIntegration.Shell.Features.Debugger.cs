@@ -10,7 +10,7 @@ namespace JetBrains.VsIntegration.Shell.Features.Debugger
     DebugNativeQuery = 0x1,
     /// <summary>The bits that choose the debug engine.</summary>
     DebugEngineMask = 0xF,
-    /// <summary>Attach to the target as a process that already runs.</summary>
+    /// <summary>The target belongs to the current solution.</summary>
     DebugTargetCurrentSolution = 0x10,
   }
 

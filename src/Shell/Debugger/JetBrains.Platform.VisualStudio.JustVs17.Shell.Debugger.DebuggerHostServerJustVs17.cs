@@ -52,8 +52,8 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Debugger
   		var info = new VsDebugTargetInfo2 {cbSize = (uint) Marshal.SizeOf<VsDebugTargetInfo2>()};
   		// Native mode is chosen only when the engine bits equal the native query value exactly.
   		bool isNative = (flags & DebugFlags.DebugEngineMask) == DebugFlags.DebugNativeQuery;
-  		bool debugTarget = flags.HasFlag(DebugFlags.DebugTargetCurrentSolution);
-  		info.dlo = (uint) (debugTarget ? DEBUG_LAUNCH_OPERATION.DLO_AlreadyRunning : DEBUG_LAUNCH_OPERATION.DLO_CreateProcess);
+  		// The start info names no running process, so the process is always created.
+  		info.dlo = (uint) DEBUG_LAUNCH_OPERATION.DLO_CreateProcess;
   		info.guidLaunchDebugEngine = isNative ? VsConstants.CLSID_ComPlusNativeDebugEngine : VsConstants.CLSID_ComPlusOnlyDebugEngine;
   		info.bstrExe = startInfo.FileName;
   		info.bstrCurDir = startInfo.WorkingDirectory;
