@@ -111,7 +111,8 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Tests
       Assert.Equal(Color.FromArgb(unchecked((int) 0xFF102030)), Painted());
 
       frameLifetime.Terminate();
-      Assert.Equal(Color.FromArgb(unchecked((int) 0xFF332211)), Painted());
+      // The shell's colour is a COLORREF, 0x00BBGGRR.
+      Assert.Equal(Color.FromArgb(0x11, 0x22, 0x33), Painted());
 
       myIde.SysColor = null;
       Assert.Equal(Control.DefaultBackColor.ToArgb(), Painted().ToArgb());

@@ -90,9 +90,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
   		const int wmKeyDown = 0x0100;
   		const int vkTab = 0x09;
   
-  		// A nonzero key state means Ctrl is down; only Ctrl+Tab is caught, and plain Tab still
-  		// moves focus inside the pane.
-  		if (msg.Msg == wmKeyDown && msg.WParam == (IntPtr) vkTab && User32Dll.GetKeyState(VirtualCodes.Control) != 0)
+  		// The high bit of the key state means Ctrl is down (the low bit is only its toggle); only
+  		// Ctrl+Tab is caught, and plain Tab still moves focus inside the pane.
+  		if (msg.Msg == wmKeyDown && msg.WParam == (IntPtr) vkTab && (User32Dll.GetKeyState(VirtualCodes.Control) & 0x8000) != 0)
   		{
   			// Don't allow focus to be moved out of the tool window using Ctrl+Tab
   			return false;
@@ -118,10 +118,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
   			const int vsSysColorIndex = -162;
   			if (VSErrorHandler.Succeeded(myVsUiShell2.GetVSSysColorEx(vsSysColorIndex, out var colorRef)))
   			{
-  				// The returned value has no alpha byte, so an opaque alpha is added; for example
-  				// 0x00112233 becomes 0xFF112233.
-  				const uint alphaMask = unchecked((uint)0xFF000000);
-  				color = Color.FromArgb(unchecked((int) (colorRef | alphaMask)));
+  				// The returned value is a COLORREF (0x00BBGGRR) with no alpha byte, so it is read as an
+  				// opaque colour; for example 0x00112233 becomes red 0x33, green 0x22, blue 0x11.
+  				color = ColorTranslator.FromWin32(unchecked((int) colorRef));
   			}
   		}
   	

@@ -76,7 +76,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
     {
       // Fix R#-15221 - don't pass Control+Tab to the IDE
       if ((msg.Msg == User32Dll.WM_KEYDOWN) && (msg.WParam == (IntPtr) 9) &&
-          (User32Dll.GetKeyState(17) != 0x0000))
+          ((User32Dll.GetKeyState(17) & 0x8000) != 0x0000))
       {
         return false;
       }
@@ -104,9 +104,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
           if (myVsUiShell2 != null &&
               myVsUiShell2.GetVSSysColorEx(VsColorToolWindowBackground, out colorValue) >= VSConstants.S_OK)
           {
-            // The alpha is forced to fully opaque because the shell value carries no usable alpha,
-            // and a zero alpha would paint the background transparent.
-            backgroundColor = Color.FromArgb(unchecked((int) colorValue) | unchecked((int) 0xFF000000));
+            // The shell value is a COLORREF (0x00BBGGRR) with no usable alpha, so it is read as an
+            // opaque colour; a zero alpha would paint the background transparent.
+            backgroundColor = ColorTranslator.FromWin32(unchecked((int) colorValue));
           }
         }
 
@@ -135,7 +135,8 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
             // value is kept if the owner is missing.
             myBackgroundColor = myOwner.BackgroundColor;
           }
-          args.Graphics.FillRectangle(new SolidBrush(myBackgroundColor), args.ClipRectangle);
+          using (var brush = new SolidBrush(myBackgroundColor))
+            args.Graphics.FillRectangle(brush, args.ClipRectangle);
         });
       }
 
@@ -147,7 +148,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
         {
           // Escape is also kept from the IDE's preprocessing so that the pane can close itself.
           if (msg.WParam == (IntPtr) VirtKey.ESCAPE ||
-              (msg.WParam == (IntPtr)(9) && User32Dll.GetKeyState(17) != 0x0000))
+              (msg.WParam == (IntPtr)(9) && (User32Dll.GetKeyState(17) & 0x8000) != 0x0000))
             return false;
         }
 
