@@ -115,11 +115,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Package
 
       var toolWindowPane = VsToolWindowPaneFactoryJustVs17.GetOrCreateToolWindowPane17(id, uiShell2);
 
-      // The HRESULT and frame from CreateToolWindow are discarded; this method reports success
-      // whenever the shells were obtained.
-      uiShell.CreateToolWindow((uint) flags, 0, toolWindowPane, ref classId,
+      // The frame from CreateToolWindow is discarded; the shell's HRESULT is the result.
+      return uiShell.CreateToolWindow((uint) flags, 0, toolWindowPane, ref classId,
         ref rguidPersistenceSlot, ref classId, null, caption, null, out _);
-      return VSConstants.S_OK;
     }
 
     [CanBeNull]
@@ -132,8 +130,8 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Package
       // Registry failures are logged and yield null, which callers treat as a missing value.
       return Logger.CatchSilent(() =>
       {
-        var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(toolWindowRegistryKey.FullPath);
-        return registryKey?.GetValue(valueName) as string;
+        using (var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(toolWindowRegistryKey.FullPath))
+          return registryKey?.GetValue(valueName) as string;
       });
     }
 

@@ -106,10 +106,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Package
       var flags = __VSCREATETOOLWIN.CTW_fInitNew | __VSCREATETOOLWIN.CTW_fForceCreate;
       var toolWindowPane = VsToolWindowPaneFactoryJustVs17.GetOrCreateToolWindowPane17(toolWindowId, uiShell2);
 
-      // Create the window frame, which can be used to show, hide and position the window.
-      uiShell.CreateToolWindow((uint) flags, 0, toolWindowPane, ref contextGuid, ref rguidPersistenceSlot, ref contextGuid, null, caption, null, out var windowFrame);
-
-      return VSConstants.S_OK;
+      // Create the window frame, which can be used to show, hide and position the window; the
+      // shell's HRESULT is returned, so a failure reaches the IDE.
+      return uiShell.CreateToolWindow((uint) flags, 0, toolWindowPane, ref contextGuid, ref rguidPersistenceSlot, ref contextGuid, null, caption, null, out var windowFrame);
     }
 
     [CanBeNull]
@@ -121,7 +120,11 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Package
 
       // Any failure opening or reading the key is swallowed and yields null, the same as a missing
       // value.
-      return Logger.CatchSilent(() => Microsoft.Win32.Registry.LocalMachine.OpenSubKey(toolWindowRegistryKey.FullPath)?.GetValue(valueName) as string);
+      return Logger.CatchSilent(() =>
+      {
+        using (var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(toolWindowRegistryKey.FullPath))
+          return registryKey?.GetValue(valueName) as string;
+      });
     }
 
     #endregion
