@@ -28,10 +28,10 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 			{
 				// Services promoted before Initialize could not be proffered yet, because no
 				// proffer service existed; they are proffered here so each one gets a cookie that
-				// RemoveService can revoke.
+				// RemoveService can revoke. One that AddService has proffered already has a cookie.
 				foreach (var (type, value) in myAsyncServices)
 				{
-					if (value is VsPackageSdkStub17.ProfferedService profferedService)
+					if (value is VsPackageSdkStub17.ProfferedService profferedService && profferedService.Cookie == 0)
 					{
 						Guid guid = type.GUID;
 						uint cookie = myProfferAsyncService.ProfferAsyncService(ref guid, this);
@@ -183,10 +183,10 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 			object obj = await serviceFactory(this, DisposalToken, serviceType, creationProgress);
 			lock (myAsyncServices)
 			{
-				// The factory may finish after Dispose has begun; its result is then disposed here
-				// and null is returned, so no instance is stored in a container that is being torn
-				// down.
-				if (DisposalToken.IsCancellationRequested)
+				// The factory may finish after Dispose has begun or after the service was removed;
+				// its result is then disposed here and null is returned, so no instance is stored
+				// in a container that is being torn down or no longer holds the service.
+				if (DisposalToken.IsCancellationRequested || !myAsyncServices.ContainsKey(serviceType))
 				{
 					using (obj as IDisposable)
 					{
@@ -223,13 +223,14 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 			}
 			profferedService2 = new VsPackageSdkStub17.ProfferedService(asyncLazy);
 			myAsyncServices[serviceType] = profferedService2;
-		}
-		// Before Initialize the proffer service is null; Initialize proffers this entry later.
-		if (myProfferAsyncService != null)
-		{
-			Guid guid = serviceType.GUID;
-			uint cookie = myProfferAsyncService.ProfferAsyncService(ref guid, this);
-			profferedService2.Cookie = cookie;
+			// Before Initialize the proffer service is null; Initialize proffers this entry later.
+			// Under the lock, so that Initialize does not proffer it a second time.
+			if (myProfferAsyncService != null)
+			{
+				Guid guid = serviceType.GUID;
+				uint cookie = myProfferAsyncService.ProfferAsyncService(ref guid, this);
+				profferedService2.Cookie = cookie;
+			}
 		}
 	}
 
