@@ -20,7 +20,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 {
 	IVsTask IAsyncLoadablePackageInitialize.Initialize(IComAsyncServiceProvider asyncServiceProvider, IProfferAsyncService profferAsyncService, IAsyncProgressCallback asyncProgressCallback)
 	{
-		VsPackageSdkStub17.Logger.Trace("Initializing VS async package {0}", GetType().FullName);
+		Logger.Trace("Initializing VS async package {0}", GetType().FullName);
 		myProfferAsyncService = profferAsyncService;
 		if (myProfferAsyncService != null)
 		{
@@ -31,11 +31,10 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 				// RemoveService can revoke. One that AddService has proffered already has a cookie.
 				foreach (var (type, value) in myAsyncServices)
 				{
-					if (value is VsPackageSdkStub17.ProfferedService profferedService && profferedService.Cookie == 0)
+					if (value is ProfferedService profferedService && profferedService.Cookie == 0)
 					{
 						Guid guid = type.GUID;
-						uint cookie = myProfferAsyncService.ProfferAsyncService(ref guid, this);
-						profferedService.Cookie = cookie;
+						profferedService.Cookie = myProfferAsyncService.ProfferAsyncService(ref guid, this);
 					}
 				}
 			}
@@ -57,16 +56,16 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 					// called.
 					await JoinableTaskFactory.SwitchToMainThreadAsync(token);
 					SetSiteInternal(syncServiceProvider);
-					VsPackageSdkStub17.Logger.Trace("VS package site initialized.");
+					Logger.Trace("VS package site initialized.");
 				}
 				else
 				{
-					VsPackageSdkStub17.Logger.Error($"Failed to query {typeof(Microsoft.VisualStudio.OLE.Interop.IServiceProvider).FullName} interface.");
+					Logger.Error($"Failed to query {typeof(Microsoft.VisualStudio.OLE.Interop.IServiceProvider).FullName} interface.");
 				}
 			}
-			catch (Exception arg)
+			catch (Exception ex)
 			{
-				VsPackageSdkStub17.Logger.Error(arg, "Failed to set VS package site.");
+				Logger.Error(ex, "Failed to set VS package site.");
 			}
 			return null;
 		});
@@ -88,7 +87,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 			// GUID is refused with an exception.
 			throw new ArgumentException($"{serviceGuid:B} is not a GUID of any locally registered service.");
 		}
-		VsPackageSdkStub17.Logger.Trace("{0:B} is the GUID of {1}. Getting the service async.", serviceGuid, serviceType.FullName);
+		Logger.Trace("{0:B} is the GUID of {1}. Getting the service async.", serviceGuid, serviceType.FullName);
 		return JoinableTaskFactory.RunAsyncAsVsTask<object>(VsTaskRunContext.UIThreadBackgroundPriority, (CancellationToken token) => ((IAsyncServiceProvider)this).GetServiceAsync(serviceType));
 	}
 
@@ -107,7 +106,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 		}
 		if (IsPackageLocalService(serviceType))
 		{
-			return Task.FromResult(((IServiceProvider)this).GetService(serviceType));
+			return Task.FromResult(GetService(serviceType));
 		}
 		object value;
 		lock (myAsyncServices)
@@ -116,7 +115,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 		}
 		if (value != null)
 		{
-			if (value is VsPackageSdkStub17.ProfferedService profferedService)
+			if (value is ProfferedService profferedService)
 			{
 				value = profferedService.Instance;
 			}
@@ -132,7 +131,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 		// failing.
 		if (myAsyncSite.Value == null)
 		{
-			return Task.FromResult((object)null)!;
+			return Task.FromResult<object>(null);
 		}
 		return GetVsServiceAsync(serviceType, swallowExceptions);
 	}
@@ -196,7 +195,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 				// A promoted entry keeps its wrapper and cookie so it can still be revoked later;
 				// only a plain entry is replaced by the created instance, which lets later lookups
 				// skip the AsyncLazy.
-				if (myAsyncServices[serviceType] is VsPackageSdkStub17.ProfferedService profferedService)
+				if (myAsyncServices[serviceType] is ProfferedService profferedService)
 				{
 					profferedService.Instance = obj;
 				}
@@ -207,7 +206,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 			}
 			return obj;
 		}, JoinableTaskFactory.WithPriority(VsTaskRunContext.UIThreadBackgroundPriority));
-		VsPackageSdkStub17.ProfferedService profferedService2;
+		ProfferedService promotedService;
 		lock (myAsyncServices)
 		{
 			// Each type can be registered only once; a second AddService throws instead of
@@ -221,15 +220,14 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 				myAsyncServices[serviceType] = asyncLazy;
 				return;
 			}
-			profferedService2 = new VsPackageSdkStub17.ProfferedService(asyncLazy);
-			myAsyncServices[serviceType] = profferedService2;
+			promotedService = new ProfferedService(asyncLazy);
+			myAsyncServices[serviceType] = promotedService;
 			// Before Initialize the proffer service is null; Initialize proffers this entry later.
 			// Under the lock, so that Initialize does not proffer it a second time.
 			if (myProfferAsyncService != null)
 			{
 				Guid guid = serviceType.GUID;
-				uint cookie = myProfferAsyncService.ProfferAsyncService(ref guid, this);
-				profferedService2.Cookie = cookie;
+				promotedService.Cookie = myProfferAsyncService.ProfferAsyncService(ref guid, this);
 			}
 		}
 	}
@@ -249,7 +247,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 		// disposed too and its cookie is revoked. A cookie of 0 means it was never proffered.
 		using (value as IDisposable)
 		{
-			if (!(value is VsPackageSdkStub17.ProfferedService profferedService))
+			if (!(value is ProfferedService profferedService))
 			{
 				return;
 			}
@@ -293,16 +291,16 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 			{
 				// The keys are copied because RemoveService changes the dictionary; the monitor is
 				// re-entrant, so RemoveService can take the same lock again.
-				Type[] array = myAsyncServices.Keys.ToArray();
-				foreach (Type type in array)
+				Type[] serviceTypes = myAsyncServices.Keys.ToArray();
+				foreach (Type type in serviceTypes)
 				{
 					((IAsyncServiceContainer)this).RemoveService(type);
 				}
 			}
 		}
-		catch (Exception arg)
+		catch (Exception ex)
 		{
-			VsPackageSdkStub17.Logger.Error(arg);
+			Logger.Error(ex);
 		}
 		base.Dispose(disposing);
 	}
@@ -317,13 +315,13 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 				return null;
 			}
 			Task<object> task;
-			if (asyncSite is IAsyncServiceProvider2 asyncServiceProvider)
+			if (asyncSite is IAsyncServiceProvider2 asyncServiceProvider2)
 			{
-				task = asyncServiceProvider.GetServiceAsync(serviceType, swallowExceptions);
+				task = asyncServiceProvider2.GetServiceAsync(serviceType, swallowExceptions);
 			}
-			else if (asyncSite is IAsyncServiceProvider asyncServiceProvider2)
+			else if (asyncSite is IAsyncServiceProvider asyncServiceProvider)
 			{
-				task = asyncServiceProvider2.GetServiceAsync(serviceType);
+				task = asyncServiceProvider.GetServiceAsync(serviceType);
 			}
 			else
 			{
@@ -337,7 +335,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 		}
 		catch (Exception ex) when (swallowExceptions && !IsCriticalException(ex))
 		{
-			LogEx.Verbose(VsPackageSdkStub17.Logger, ex, "Exception is swallowed.");
+			LogEx.Verbose(Logger, ex, "Exception is swallowed.");
 		}
 		return null;
 	}
@@ -350,7 +348,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 		}
 		catch (Exception ex) when (swallowExceptions && !IsCriticalException(ex))
 		{
-			LogEx.Verbose(VsPackageSdkStub17.Logger, ex, "Exception is swallowed.");
+			LogEx.Verbose(Logger, ex, "Exception is swallowed.");
 		}
 		return default(T);
 	}
@@ -373,9 +371,9 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 	{
 		if (!ErrorHandler.IsCriticalException(ex))
 		{
-			if (ex is AggregateException arg)
+			if (ex is AggregateException aggregateException)
 			{
-				return ErrorHandler.ContainsCriticalException(arg);
+				return ErrorHandler.ContainsCriticalException(aggregateException);
 			}
 			return false;
 		}
