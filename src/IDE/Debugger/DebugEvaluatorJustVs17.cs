@@ -32,7 +32,6 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.Debugger
   public class DebugEvaluatorJustVs17 : IDebugEvaluator
   {
     private readonly ILogger myLog;
-    private const int ExceptionThrown = 0x8000;
     private const int Timeout = 1500;
 
     public DebugEvaluatorJustVs17(ILogger log)
@@ -42,12 +41,11 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.Debugger
 
     public Task<IDebugEvaluatorResult> EvaluateExpression(Lifetime lifetime, object frameObject, string expressionText)
     {
-      var frameObject2 = frameObject as IDebugStackFrame2;
       // Only AD7 stack frames can be mapped to a Concord frame; any other object is rejected.
-      if (!(frameObject is IDebugStackFrame2)) throw new ArgumentOutOfRangeException("frameObject");
+      if (!(frameObject is IDebugStackFrame2 debugStackFrame)) throw new ArgumentOutOfRangeException("frameObject");
 
-      var tasks = new TaskCompletionSource<IDebugEvaluatorResult>();
-      var dkmStackFrame = DkmStackFrame.ExtractFromAD7Object(frameObject2);
+      var resultSource = new TaskCompletionSource<IDebugEvaluatorResult>();
+      var dkmStackFrame = DkmStackFrame.ExtractFromAD7Object(debugStackFrame);
       var language = dkmStackFrame.Process.EngineSettings.GetLanguage(dkmStackFrame.CompilerId);
 
       var inspectionSession = DkmInspectionSession.Create(dkmStackFrame.Process, new VariableDataItem());
@@ -75,16 +73,16 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.Debugger
 
           // Timeouts are found by matching the debugger's message text, so any other wording falls
           // through to the general failure branch.
-          var currentlyFails = failedResult.ErrorMessage == "Evaluation timed out" ||
+          var timedOut = failedResult.ErrorMessage == "Evaluation timed out" ||
                                failedResult.ErrorMessage == "Function evaluation disabled because a previous function evaluation timed out. You must continue execution to reenable function evaluation.";
-          if (currentlyFails)
+          if (timedOut)
           {
-            // throw a TimeOout exception to be able to differentiate that a time-out occurred and there was no answer.
-            tasks.SetException(new TimeoutException(failedResult.ErrorMessage));
+            // throw a TimeoutException to be able to differentiate that a time-out occurred and there was no answer.
+            resultSource.SetException(new TimeoutException(failedResult.ErrorMessage));
           }
           else
           {
-            tasks.SetException(new Exception(failedResult.ErrorMessage));
+            resultSource.SetException(new Exception(failedResult.ErrorMessage));
           }
           // Result objects are debugger resources and are closed together with the request's
           // lifetime.
@@ -97,9 +95,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.Debugger
           {
             myLog.Info("Dkm expression is evaluated. Error code {0}, ResultObject: {1}.",
               context.ErrorCode, context.ResultObject.FullName);
-            // Bit 0x8000 in the result flags means the expression threw, so its value is the
-            // exception and not a normal result.
-            tasks.SetResult(new DebugEvaluatorJustVs17Result(result.Value, result.Type, ((int)result.Flags & ExceptionThrown) != 0));
+            // The ExceptionThrown flag means the expression threw, so its value is the exception and
+            // not a normal result.
+            resultSource.SetResult(new DebugEvaluatorJustVs17Result(result.Value, result.Type, (result.Flags & DkmEvaluationResultFlags.ExceptionThrown) != 0));
             lifetime.OnTermination(context.ResultObject);
           }
           else
@@ -108,7 +106,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.Debugger
               context.ErrorCode, context.ResultObject?.FullName);
             // A result that is neither success nor failure still completes the task, so callers
             // never wait forever.
-            tasks.SetException(new Exception("Dkm evaluation failed, error code: " + context.ErrorCode));
+            resultSource.SetException(new Exception("Dkm evaluation failed, error code: " + context.ErrorCode));
           }
         }
       });
@@ -116,7 +114,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.Debugger
       // call.
       worklist.BeginExecution();
 
-      return tasks.Task;
+      return resultSource.Task;
     }
 
     /// <summary>
