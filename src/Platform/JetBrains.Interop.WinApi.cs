@@ -31,11 +31,6 @@ namespace JetBrains.Interop.WinApi
     public static void ThrowExceptionIfFailed(int hr, string message) => HResultsEx.AssertSucceeded(hr, message);
   }
 
-  public static class VSErrorHandler
-  {
-    public static bool Succeeded(int hr) => ErrorHandler.Succeeded(hr);
-  }
-
   public enum _DpiAwarenessContext : uint
   {
     DPI_AWARENESS_CONTEXT_SYSTEM_AWARE = __VSDPIMODE.VSDM_System,

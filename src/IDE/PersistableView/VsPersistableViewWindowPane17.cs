@@ -308,8 +308,8 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.PersistableView
 
     uint IVsDpiAware.Mode
     {
-      // Value 3 asks the shell for per-monitor display scaling.
-      get { return 3; }
+      // Asks the shell for per-monitor display scaling.
+      get { return (uint) __VSDPIMODE.VSDM_PerMonitor; }
     }
   }
 }

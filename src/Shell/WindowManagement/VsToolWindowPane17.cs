@@ -23,7 +23,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
   /// </summary>
   internal class VsToolWindowPane17 : ToolWindowPane, IVsToolWindowPane, IVsDpiAware
   {
-    private const int VsColorToolWindowBackground = -162;
+    private const int VsColorToolWindowBackground = (int) __VSSYSCOLOREX.VSCOLOR_TOOLWINDOW_BACKGROUND;
 
     private readonly IVsUIShell2 myVsUiShell2;
     private readonly ToolWindowPaneRootControl myUserControl;
@@ -76,7 +76,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
     {
       // Fix R#-15221 - don't pass Control+Tab to the IDE
       if ((msg.Msg == User32Dll.WM_KEYDOWN) && (msg.WParam == (IntPtr) 9) &&
-          ((User32Dll.GetKeyState(17) & 0x8000) != 0x0000))
+          ((User32Dll.GetKeyState(VirtualCodes.Control) & 0x8000) != 0x0000))
       {
         return false;
       }
@@ -148,7 +148,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
         {
           // Escape is also kept from the IDE's preprocessing so that the pane can close itself.
           if (msg.WParam == (IntPtr) VirtKey.ESCAPE ||
-              (msg.WParam == (IntPtr)(9) && (User32Dll.GetKeyState(17) & 0x8000) != 0x0000))
+              (msg.WParam == (IntPtr)(9) && (User32Dll.GetKeyState(VirtualCodes.Control) & 0x8000) != 0x0000))
             return false;
         }
 

@@ -37,7 +37,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
   		// The shell service is fetched lazily on first use and may stay null; the pane then falls
   		// back to the default back color.
   		if (myVsUiShell2 == null)
-  			myVsUiShell2 = RawVsServiceProviderEx.TryGetService<SVsUIShell, IVsUIShell2>(myServiceProvider);
+  			myVsUiShell2 = myServiceProvider.TryGetService<SVsUIShell, IVsUIShell2>();
   	
   		return GetOrCreateToolWindowPane17(id, myVsUiShell2);
   	}
@@ -115,8 +115,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
   		}
   		else if (myVsUiShell2 != null)
   		{
-  			const int vsSysColorIndex = -162;
-  			if (VSErrorHandler.Succeeded(myVsUiShell2.GetVSSysColorEx(vsSysColorIndex, out var colorRef)))
+  			if (ErrorHandler.Succeeded(myVsUiShell2.GetVSSysColorEx((int) __VSSYSCOLOREX.VSCOLOR_TOOLWINDOW_BACKGROUND, out var colorRef)))
   			{
   				// The returned value is a COLORREF (0x00BBGGRR) with no alpha byte, so it is read as an
   				// opaque colour; for example 0x00112233 becomes red 0x33, green 0x22, blue 0x11.
