@@ -26,8 +26,8 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Debugger
   	private readonly Lazy<IVsDebugger2> myVsDebugger2;
   	private readonly Lazy<IVsDebugger3> myVsDebugger3;
   	private readonly IVsUIShell myVsUiShell;
-  	public DebuggerHostServerJustVs17(Lifetime lifetime, RawVsServiceProvider rawVsServiceProvider, IEnvDteWrapper getService, IThreading threading, ILogger logger)
-  		: base(lifetime, rawVsServiceProvider, getService, threading, logger)
+  	public DebuggerHostServerJustVs17(Lifetime lifetime, RawVsServiceProvider rawVsServiceProvider, IEnvDteWrapper envDte, IThreading threading, ILogger logger)
+  		: base(lifetime, rawVsServiceProvider, envDte, threading, logger)
   	{
   		// The debugger interfaces are resolved lazily; any of them may come back null.
   		myVsDebugger = rawVsServiceProvider.TryGetServiceLazy<SVsShellDebugger, IVsDebugger>();
@@ -58,7 +58,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Debugger
   		info.bstrExe = startInfo.FileName;
   		info.bstrCurDir = startInfo.WorkingDirectory;
   		info.bstrArg = startInfo.Arguments;
-  		info.LaunchFlags = 0x61;
+  		info.LaunchFlags = (uint) (__VSDBGLAUNCHFLAGS.DBGLAUNCH_Silent | __VSDBGLAUNCHFLAGS.DBGLAUNCH_StopDebuggingOnEnd | __VSDBGLAUNCHFLAGS.DBGLAUNCH_WaitForAttachComplete);
   		info.bstrEnv = null;
   		info.hStdError = IntPtr.Zero;
   		info.hStdInput = IntPtr.Zero;
@@ -105,7 +105,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Debugger
   		if (!IsDebuggerAvailable())
   			return 0;
   
-  		IThreadingEx.AssertMainThread(myThreading);
+  		myThreading.AssertMainThread();
   		var processInfo = new VsDebugTargetProcessInfo[1];
   		IntPtr pStartupInfo = IntPtr.Zero;
   		IntPtr pDebugEngines = IntPtr.Zero;
