@@ -64,7 +64,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.PersistableView
   		// A child of the manager lifetime is joined to the caller's definition, so ending either
   		// one ends the view.
   		var manualLifetime = Lifetime.Define(myLifetime);
-  		var lifetime = Lifetime.Synchronize(manualLifetime, lifetimeDefinition);
+  		Lifetime.Synchronize(manualLifetime, lifetimeDefinition);
   	
   		var pd = new PersistableDocumentRegisteredInVsHierarchy(lifetimeDefinition.Lifetime, persistableDocument, myVsUiHierarchy, myThemedIconManager);
   	

@@ -40,17 +40,17 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.PersistableView
           var allCmds = true;
           // Only when every requested command is a Save variant is the answer given here; any
           // other ID sends the whole array to the inner target, which may overwrite these flags.
-          for (var stepOutIndex = 0; stepOutIndex < prgCmds.Length; stepOutIndex++)
+          for (var i = 0; i < prgCmds.Length; i++)
           {
-            switch ((VsKnownCommands.VSStd97CmdID)prgCmds[stepOutIndex].cmdID)
+            switch ((VsKnownCommands.VSStd97CmdID)prgCmds[i].cmdID)
             {
               case VsKnownCommands.VSStd97CmdID.SaveProjectItemAs:
                 // Save As is reported as supported but hidden, so it is not offered for these
                 // views.
-                prgCmds[stepOutIndex].cmdf = (int)OLECMDF.OLECMDF_SUPPORTED | (int)OLECMDF.OLECMDF_INVISIBLE;
+                prgCmds[i].cmdf = (int)OLECMDF.OLECMDF_SUPPORTED | (int)OLECMDF.OLECMDF_INVISIBLE;
                 break;
               case VsKnownCommands.VSStd97CmdID.SaveProjectItem:
-                prgCmds[stepOutIndex].cmdf = (int)OLECMDF.OLECMDF_SUPPORTED | (int)OLECMDF.OLECMDF_ENABLED;
+                prgCmds[i].cmdf = (int)OLECMDF.OLECMDF_SUPPORTED | (int)OLECMDF.OLECMDF_ENABLED;
                 break;
               default:
                 allCmds = false;

@@ -104,12 +104,12 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
       if (objectKind == null)
         return null;
 
-      var instance = ViewManager.Instance.ActiveView;
+      var activeView = ViewManager.Instance.ActiveView;
 
-      if (instance == null)
+      if (activeView == null)
         return null;
 
-      var guid = VsFrameMoniker.TryGetWindowGuid(instance.Name);
+      var guid = VsFrameMoniker.TryGetWindowGuid(activeView.Name);
 
       if (guid == null)
         return null;
@@ -117,7 +117,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.WindowManagement
       if (guid != objectKind)
         return null;
 
-      return instance.Content;
+      return activeView.Content;
     }
 
     /// <summary>
