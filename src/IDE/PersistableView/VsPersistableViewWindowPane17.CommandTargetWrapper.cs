@@ -36,11 +36,9 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.IDE.PersistableView
           switch (cmdId)
           {
             case VsKnownCommands.VSStd97CmdID.SaveProjectItem:
-              string unused1;
-              int unused2;
               // The output name and cancel flag from saving are ignored. The command reports
               // success even if the save does not complete.
-              myOwner.SaveDocData(VSSAVEFLAGS.VSSAVE_Save, out unused1, out unused2);
+              myOwner.SaveDocData(VSSAVEFLAGS.VSSAVE_Save, out _, out _);
               return VSConstants.S_OK;
           }
         }

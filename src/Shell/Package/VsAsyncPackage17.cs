@@ -179,7 +179,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 		});
 		AsyncLazy<object> asyncLazy = new AsyncLazy<object>(async delegate
 		{
-			object obj = await serviceFactory(this, DisposalToken, serviceType, creationProgress);
+			object service = await serviceFactory(this, DisposalToken, serviceType, creationProgress);
 			lock (myAsyncServices)
 			{
 				// The factory may finish after Dispose has begun or after the service was removed;
@@ -187,7 +187,7 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 				// in a container that is being torn down or no longer holds the service.
 				if (DisposalToken.IsCancellationRequested || !myAsyncServices.ContainsKey(serviceType))
 				{
-					using (obj as IDisposable)
+					using (service as IDisposable)
 					{
 						return null;
 					}
@@ -197,14 +197,14 @@ public partial class VsAsyncPackage17 : VsPackage17, IAsyncLoadablePackageInitia
 				// skip the AsyncLazy.
 				if (myAsyncServices[serviceType] is ProfferedService profferedService)
 				{
-					profferedService.Instance = obj;
+					profferedService.Instance = service;
 				}
 				else
 				{
-					myAsyncServices[serviceType] = obj;
+					myAsyncServices[serviceType] = service;
 				}
 			}
-			return obj;
+			return service;
 		}, JoinableTaskFactory.WithPriority(VsTaskRunContext.UIThreadBackgroundPriority));
 		ProfferedService promotedService;
 		lock (myAsyncServices)
