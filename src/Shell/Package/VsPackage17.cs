@@ -108,7 +108,7 @@ namespace JetBrains.Platform.VisualStudio.JustVs17.Shell.Package
 
       // Create the window frame, which can be used to show, hide and position the window; the
       // shell's HRESULT is returned, so a failure reaches the IDE.
-      return uiShell.CreateToolWindow((uint) flags, 0, toolWindowPane, ref contextGuid, ref rguidPersistenceSlot, ref contextGuid, null, caption, null, out var windowFrame);
+      return uiShell.CreateToolWindow((uint) flags, 0, toolWindowPane, ref contextGuid, ref rguidPersistenceSlot, ref contextGuid, null, caption, null, out _);
     }
 
     [CanBeNull]
